@@ -5,7 +5,6 @@ using System.Net;
 using NationalInstruments.Internal;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Errors;
-using NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineUtilities.WebServices;
 using NationalInstruments.Skyline.UserData.Extensions;

@@ -146,7 +146,7 @@ namespace NationalInstruments.Skyline.UserData.Model
         /// </summary>
         /// <param name="projection">Projection.</param>
         /// <returns>A UserData-HTTP user data item.</returns>
-        public HttpUserDataItem ToHttpUserDataItem(List<Http.UserDataItemField> projection)
+        public HttpUserDataItem ToHttpUserDataItem(List<Http.UserDataItemField> projection = null)
         {
             return new HttpUserDataItem
             {
