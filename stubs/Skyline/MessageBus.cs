@@ -109,13 +109,6 @@ namespace NationalInstruments.Skyline.MessageBus
         public SkylineException(string message) : base(message)
         {
         }
-
-        public SkylineException(Error error) : base(error?.Message)
-        {
-            Error = error;
-        }
-
-        public Error Error { get; }
     }
 
     public class TraceLogger : ITraceLogger

@@ -2,7 +2,6 @@
 // the User Data service; session keys and users are kept in memory.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using NationalInstruments.Skyline.MessageBus.Auth;
 
@@ -34,17 +33,6 @@ namespace NationalInstruments.Skyline.MessageBus.Interfaces
         {
             _logger = logger;
             _tracePoint = logger?.MakeTracePoint("UserService");
-        }
-
-        public IReadOnlyList<UserRecord> Users
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return _users.ToList();
-                }
-            }
         }
 
         public IUserServicesFacade CreateWithLongWaitAndRetryPolicy()
