@@ -44,55 +44,7 @@ namespace NationalInstruments.Skyline.UserData
         /// </summary>
         public ErrorEntry CreateOrUpdateUserDataItems(string userId, List<CreateOrUpdateUserDataItem> items, out List<UserDataItemModel> succeeded, out List<CreateOrUpdateUserDataItem> failed)
         {
-            succeeded = new List<UserDataItemModel>();
-            failed = new List<CreateOrUpdateUserDataItem>();
-            var errors = new List<Error>();
-
-            foreach (var item in items)
-            {
-                var filter = Filter.Eq(i => i.User, userId) & Filter.Eq(i => i.Application, item.Application)
-                    & Filter.Eq(i => i.Category, item.Category) & Filter.Eq(i => i.Name, item.Name);
-                var value = UserDataItemModel.SerializeToBsonValue(item.Value);
-                var now = DateTime.UtcNow;
-                UserDataItemModel model;
-                Error error;
-
-                if (item.ExpectedRevision == null)
-                {
-                    var update = Update(value, item.VisibleToOthers, now).SetOnInsert(i => i.CreatedAt, now);
-                    if (!item.VisibleToOthers.HasValue)
-                        update = update.SetOnInsert(i => i.VisibleToOthers, false);
-                    error = _mongoHelper.FindOneAndUpdateUpsert(filter, update, out model);
-                }
-                else if (item.ExpectedRevision == 0)
-                {
-                    model = new UserDataItemModel(ObjectId.GenerateNewId().ToString(), userId, item.Application, item.Category, item.Name,
-                        value, item.VisibleToOthers.GetValueOrDefault(), 1, now, now);
-                    error = _mongoHelper.Count(filter, out var count)
-                        ?? (count > 0 ? new Error(UserDataErrorCodes.EntryAlreadyExists) : _mongoHelper.InsertOne(model));
-                }
-                else
-                {
-                    error = _mongoHelper.FindOneAndUpdate(filter & Filter.Eq(i => i.Revision, item.ExpectedRevision.Value),
-                        Update(value, item.VisibleToOthers, now), out model);
-                    if (error == null && model == null)
-                    {
-                        error = new Error(UserDataErrorCodes.ExpectedRevisionFailed);
-                    }
-                }
-
-                if (error == null)
-                {
-                    succeeded.Add(model);
-                }
-                else
-                {
-                    errors.Add(error);
-                    failed.Add(item);
-                }
-            }
-
-            return ToBatchError(errors);
+            return ForEachItem(items, item => (CreateOrUpdateItem(userId, item, out var model), model), out succeeded, out failed);
         }
 
         /// <summary>
@@ -100,11 +52,7 @@ namespace NationalInstruments.Skyline.UserData
         /// </summary>
         public ErrorEntry UpdateUserDataItems(string userId, List<UpdateUserDataItem> items, out List<string> succeeded, out List<UpdateUserDataItem> failed)
         {
-            succeeded = new List<string>();
-            failed = new List<UpdateUserDataItem>();
-            var errors = new List<Error>();
-
-            foreach (var item in items)
+            return ForEachItem(items, item =>
             {
                 var error = FindItem(userId, item.Id, true, out var model);
                 if (error == null && item.ExpectedRevision.HasValue && item.ExpectedRevision.Value != model.Revision)
@@ -112,29 +60,8 @@ namespace NationalInstruments.Skyline.UserData
                     error = new Error(UserDataErrorCodes.ExpectedRevisionFailed);
                 }
 
-                if (error == null)
-                {
-                    var value = UserDataItemModel.SerializeToBsonValue(item.Value);
-                    error = _mongoHelper.FindOneAndUpdate(Filter.Eq(i => i.Id, item.Id) & Filter.Eq(i => i.Revision, model.Revision),
-                        Update(value, item.VisibleToOthers, DateTime.UtcNow), out var updated);
-                    if (error == null && updated == null)
-                    {
-                        error = new Error(UserDataErrorCodes.ExpectedRevisionFailed);
-                    }
-                }
-
-                if (error == null)
-                {
-                    succeeded.Add(item.Id);
-                }
-                else
-                {
-                    errors.Add(error);
-                    failed.Add(item);
-                }
-            }
-
-            return ToBatchError(errors);
+                return (error ?? UpdateAtRevision(Filter.Eq(i => i.Id, item.Id), model.Revision, item.Value, item.VisibleToOthers, out _), item.Id);
+            }, out succeeded, out failed);
         }
 
         /// <summary>
@@ -142,11 +69,7 @@ namespace NationalInstruments.Skyline.UserData
         /// </summary>
         public ErrorEntry DeleteUserDataItems(string userId, List<string> ids, out List<string> succeeded, out List<string> failed)
         {
-            succeeded = new List<string>();
-            failed = new List<string>();
-            var errors = new List<Error>();
-
-            foreach (var id in ids)
+            return ForEachItem(ids, id =>
             {
                 var error = _mongoHelper.IsObjectIdValid(id) ? null : new Error(UserDataErrorCodes.InvalidId, id);
                 if (error == null)
@@ -158,18 +81,8 @@ namespace NationalInstruments.Skyline.UserData
                     }
                 }
 
-                if (error == null)
-                {
-                    succeeded.Add(id);
-                }
-                else
-                {
-                    errors.Add(error);
-                    failed.Add(id);
-                }
-            }
-
-            return ToBatchError(errors);
+                return (error, id);
+            }, out succeeded, out failed);
         }
 
         /// <summary>
@@ -243,19 +156,68 @@ namespace NationalInstruments.Skyline.UserData
             return null;
         }
 
-        private static UpdateDefinition<UserDataItemModel> Update(BsonValue value, bool? visibleToOthers, DateTime now)
+        private Error CreateOrUpdateItem(string userId, CreateOrUpdateUserDataItem item, out UserDataItemModel model)
         {
-            var update = Builders<UserDataItemModel>.Update.Set(i => i.Value, value).Inc(i => i.Revision, 1).Set(i => i.UpdatedAt, now);
+            var filter = Filter.Eq(i => i.User, userId) & Filter.Eq(i => i.Application, item.Application)
+                & Filter.Eq(i => i.Category, item.Category) & Filter.Eq(i => i.Name, item.Name);
+
+            if (item.ExpectedRevision == null)
+            {
+                var now = DateTime.UtcNow;
+                var update = Update(item.Value, item.VisibleToOthers, now).SetOnInsert(i => i.CreatedAt, now);
+                if (!item.VisibleToOthers.HasValue)
+                    update = update.SetOnInsert(i => i.VisibleToOthers, false);
+                return _mongoHelper.FindOneAndUpdateUpsert(filter, update, out model);
+            }
+
+            if (item.ExpectedRevision == 0)
+            {
+                var now = DateTime.UtcNow;
+                model = new UserDataItemModel(ObjectId.GenerateNewId().ToString(), userId, item.Application, item.Category, item.Name,
+                    UserDataItemModel.SerializeToBsonValue(item.Value), item.VisibleToOthers.GetValueOrDefault(), 1, now, now);
+                return _mongoHelper.Count(filter, out var count)
+                    ?? (count > 0 ? new Error(UserDataErrorCodes.EntryAlreadyExists) : _mongoHelper.InsertOne(model));
+            }
+
+            return UpdateAtRevision(filter, item.ExpectedRevision.Value, item.Value, item.VisibleToOthers, out model);
+        }
+
+        private Error UpdateAtRevision(FilterDefinition<UserDataItemModel> filter, long revision, object value, bool? visibleToOthers, out UserDataItemModel model)
+        {
+            var error = _mongoHelper.FindOneAndUpdate(filter & Filter.Eq(i => i.Revision, revision), Update(value, visibleToOthers, DateTime.UtcNow), out model);
+            return error == null && model == null ? new Error(UserDataErrorCodes.ExpectedRevisionFailed) : error;
+        }
+
+        private static UpdateDefinition<UserDataItemModel> Update(object value, bool? visibleToOthers, DateTime now)
+        {
+            var update = Builders<UserDataItemModel>.Update.Set(i => i.Value, UserDataItemModel.SerializeToBsonValue(value))
+                .Inc(i => i.Revision, 1).Set(i => i.UpdatedAt, now);
             return visibleToOthers.HasValue ? update.Set(i => i.VisibleToOthers, visibleToOthers.Value) : update;
         }
 
-        private static ErrorEntry ToErrorEntry(Error error)
+        /// <summary>
+        /// Runs the operation on each item; any failure gives a OneOrMoreErrorsOccurred error with one inner error an item.
+        /// </summary>
+        private static ErrorEntry ForEachItem<TItem, TResult>(List<TItem> items, Func<TItem, (Error Error, TResult Result)> operation, out List<TResult> succeeded, out List<TItem> failed)
         {
-            return new ErrorEntry { Name = error.Code.ToString(), Message = error.Message, Args = error.Args, InnerErrors = new List<ErrorEntry>() };
-        }
+            succeeded = new List<TResult>();
+            failed = new List<TItem>();
+            var errors = new List<Error>();
 
-        private static ErrorEntry ToBatchError(List<Error> errors)
-        {
+            foreach (var item in items)
+            {
+                var (error, result) = operation(item);
+                if (error == null)
+                {
+                    succeeded.Add(result);
+                }
+                else
+                {
+                    errors.Add(error);
+                    failed.Add(item);
+                }
+            }
+
             if (!errors.Any())
             {
                 return null;
@@ -264,6 +226,11 @@ namespace NationalInstruments.Skyline.UserData
             var batchError = ToErrorEntry(new Error(SkylineErrorCodes.OneOrMoreErrorsOccurred));
             batchError.InnerErrors = errors.Select(ToErrorEntry).ToList();
             return batchError;
+        }
+
+        private static ErrorEntry ToErrorEntry(Error error)
+        {
+            return new ErrorEntry { Name = error.Code.ToString(), Message = error.Message, Args = error.Args, InnerErrors = new List<ErrorEntry>() };
         }
     }
 }
