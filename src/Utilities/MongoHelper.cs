@@ -86,8 +86,7 @@ namespace NationalInstruments.Skyline.UserData
                 findFluent = additionalOps.Invoke(findFluent);
             }
             
-            models = findFluent.ToEnumerable();
-            return null;
+            return HandleMongoOperation<IEnumerable<UserDataItemModel>>(() => findFluent.ToList(), out models);
         }
 
         public Error FindAndProject<TProjection>(FilterDefinition<UserDataItemModel> filter, ProjectionDefinition<UserDataItemModel, TProjection> projection, out IEnumerable<TProjection> models, out long totalCount, FluentFindOperation<UserDataItemModel, TProjection> additionalOps = null)
@@ -106,8 +105,7 @@ namespace NationalInstruments.Skyline.UserData
                 projectionFindFluent = additionalOps.Invoke(projectionFindFluent);
             }
 
-            models = projectionFindFluent.ToEnumerable();
-            return null;
+            return HandleMongoOperation<IEnumerable<TProjection>>(() => projectionFindFluent.ToList(), out models);
         }
 
         public Error InsertOne(UserDataItemModel item)
@@ -325,8 +323,8 @@ namespace NationalInstruments.Skyline.UserData
                 return error;
             }
 
-            totalCount = findFluent.CountDocuments();
-            return null;
+            var countFluent = findFluent;
+            return HandleMongoOperation(() => countFluent.CountDocuments(), out totalCount);
         }
     }
 }

@@ -177,6 +177,20 @@ namespace UserData.Tests
         }
 
         [Fact]
+        public void ListReportsALostDatabaseAsAMongoError()
+        {
+            using (var fixture = new ServiceFixture())
+            {
+                fixture.StartService(fixture.ConnectionString.Replace("5000", "500")).WaitForOutput("listening on");
+                fixture.Mongod.Dispose();
+
+                var (status, body) = fixture.Send(_alice, HttpMethod.Get, Items);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.StartsWith("UserData.MongoConnection", (string)body["error"]["name"]);
+            }
+        }
+
+        [Fact]
         public void QueryComparisonOperatorsOnRevisionAndTimes()
         {
             var ids = Create(_alice, Item("r1", 0), Item("r2", 0), Item("r3", 0)).Select(i => (string)i["id"]).ToList();

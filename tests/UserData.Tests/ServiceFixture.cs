@@ -94,10 +94,12 @@ namespace UserData.Tests
         public ServiceFixture()
         {
             var port = FreePort();
-            var mongod = Start(new ChildProcess("Mongod", port.ToString()));
-            mongod.WaitForOutput("listening");
+            Mongod = Start(new ChildProcess("Mongod", port.ToString()));
+            Mongod.WaitForOutput("listening");
             ConnectionString = $"mongodb://127.0.0.1:{port}/?serverSelectionTimeoutMS=5000";
         }
+
+        public ChildProcess Mongod { get; }
 
         public string ConnectionString { get; }
 
