@@ -323,8 +323,7 @@ namespace NationalInstruments.Skyline.UserData
                 return error;
             }
 
-            var countFluent = findFluent;
-            return HandleMongoOperation(() => countFluent.CountDocuments(), out totalCount);
+            return Count(filter, out totalCount);
         }
     }
 }
