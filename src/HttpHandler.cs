@@ -31,7 +31,7 @@ namespace NationalInstruments.Skyline.UserData
 
         RootEndpointResponse IUserDataWebService.RootEndpoint(IHttpRequest request)
         {
-            return new RootEndpointResponse { Version = LansaRel.FileVersion, V1 = new V1Operations() };
+            return new RootEndpointResponse { Version = VersionInfo.FileVersion, V1 = new V1Operations() };
         }
 
         V1Operations IUserDataWebService.RootEndpointWithVersion(IHttpRequest request, string version)

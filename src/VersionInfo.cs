@@ -1,6 +1,6 @@
 namespace NationalInstruments.Internal
 {
-    internal class LansaRel
+    internal class VersionInfo
     {
         public const string Version = "23.5.1.0";
         public const string ReadableFileVersion = "23.5.1f35";
