@@ -110,11 +110,10 @@ namespace NationalInstruments.Skyline.UserData
 
         public Error InsertOne(UserDataItemModel item)
         {
-            var collection = _userDataItemsCollection;
             return HandleMongoOperation<object>(
                 () =>
                 {
-                    collection.InsertOne(item);
+                    _userDataItemsCollection.InsertOne(item);
                     return null;
                 },
                 out _);
@@ -122,7 +121,6 @@ namespace NationalInstruments.Skyline.UserData
 
         public Error InsertMany(IEnumerable<UserDataItemModel> items)
         {
-            var collection = _userDataItemsCollection;
             return HandleMongoOperation<object>(
                 () =>
                 {
@@ -131,7 +129,7 @@ namespace NationalInstruments.Skyline.UserData
                         IsOrdered = false
                     };
 
-                    collection.InsertMany(items, options);
+                    _userDataItemsCollection.InsertMany(items, options);
 
                     return null;
                 },
@@ -140,26 +138,22 @@ namespace NationalInstruments.Skyline.UserData
 
         public Error UpdateOne(FilterDefinition<UserDataItemModel> filter, UpdateDefinition<UserDataItemModel> update, out UpdateResult result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.UpdateOne(filter, update), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.UpdateOne(filter, update), out result);
         }
 
         public Error Count(FilterDefinition<UserDataItemModel> filter, out long result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.CountDocuments(filter), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.CountDocuments(filter), out result);
         }
 
         public Error Count(FilterDefinition<UserDataItemModel> filter, CountOptions countOptions, out long result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.CountDocuments(filter, countOptions), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.CountDocuments(filter, countOptions), out result);
         }
 
         public Error FindOneAndUpdate(FilterDefinition<UserDataItemModel> filter,
             UpdateDefinition<UserDataItemModel> update, out UserDataItemModel model)
         {
-            var collection = _userDataItemsCollection;
             model = null;
             try
             {
@@ -168,7 +162,7 @@ namespace NationalInstruments.Skyline.UserData
                     ReturnDocument = ReturnDocument.After
                 };
 
-                model = collection.FindOneAndUpdate(filter, update, options);
+                model = _userDataItemsCollection.FindOneAndUpdate(filter, update, options);
             }
             catch (TimeoutException ex)
             {
@@ -196,7 +190,6 @@ namespace NationalInstruments.Skyline.UserData
         public Error FindOneAndUpdateUpsert(FilterDefinition<UserDataItemModel> filter,
             UpdateDefinition<UserDataItemModel> update, out UserDataItemModel model)
         {
-            var collection = _userDataItemsCollection;
             model = null;
             try
             {
@@ -206,7 +199,7 @@ namespace NationalInstruments.Skyline.UserData
                     IsUpsert = true
                 };
 
-                model = collection.FindOneAndUpdate(filter, update, options);
+                model = _userDataItemsCollection.FindOneAndUpdate(filter, update, options);
             }
             catch (TimeoutException ex)
             {
@@ -234,33 +227,28 @@ namespace NationalInstruments.Skyline.UserData
         public Error UpdateMany(FilterDefinition<UserDataItemModel> filter, UpdateDefinition<UserDataItemModel> update,
             out UpdateResult result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.UpdateMany(filter, update), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.UpdateMany(filter, update), out result);
         }
 
         public Error ReplaceOne(FilterDefinition<UserDataItemModel> filter, UserDataItemModel replacement,
             out ReplaceOneResult result, UpdateOptions options = null)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.ReplaceOne(filter, replacement, options), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.ReplaceOne(filter, replacement, options), out result);
         }
         
         public Error FindOneAndDelete(FilterDefinition<UserDataItemModel> filter, out UserDataItemModel model)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.FindOneAndDelete(filter), out model);
+            return HandleMongoOperation(() => _userDataItemsCollection.FindOneAndDelete(filter), out model);
         }
 
         public Error DeleteOne(FilterDefinition<UserDataItemModel> filter, out DeleteResult result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.DeleteOne(filter), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.DeleteOne(filter), out result);
         }
 
         public Error DeleteMany(FilterDefinition<UserDataItemModel> filter, out DeleteResult result)
         {
-            var collection = _userDataItemsCollection;
-            return HandleMongoOperation(() => collection.DeleteMany(filter), out result);
+            return HandleMongoOperation(() => _userDataItemsCollection.DeleteMany(filter), out result);
         }
 
         /// <summary>
@@ -314,8 +302,7 @@ namespace NationalInstruments.Skyline.UserData
 
         private Error GetFindFluentAndCount(FilterDefinition<UserDataItemModel> filter, out IFindFluent<UserDataItemModel, UserDataItemModel> findFluent, out long totalCount)
         {
-            var collection = _userDataItemsCollection;
-            var error = HandleMongoOperation(() => collection.Find(filter), out findFluent);
+            var error = HandleMongoOperation(() => _userDataItemsCollection.Find(filter), out findFluent);
             if (error != null)
             {
                 totalCount = 0;
