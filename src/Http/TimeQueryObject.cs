@@ -21,12 +21,11 @@ namespace NationalInstruments.Skyline.UserData.Http
 
         public NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.TimeQuery ToAmqpTimeQuery()
         {
-            var timeQuery = new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.TimeQuery()
+            return new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.TimeQuery()
             {
                 Operation = QueryOperationUtility.ToAmqpQueryOperation(Operation),
                 ComparisonValue = ComparisonValue,
             };
-            return timeQuery;
         }
     }
 }

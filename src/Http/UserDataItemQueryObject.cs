@@ -76,7 +76,7 @@ namespace NationalInstruments.Skyline.UserData.Http
 
         public NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemQuery ToAmqpUserDataItemQuery()
         {
-            var userDataItemQuery = new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemQuery()
+            return new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemQuery()
             {
                 Ids = Ids,
                 Applications = Applications,
@@ -90,7 +90,6 @@ namespace NationalInstruments.Skyline.UserData.Http
                 SortBy = SortBy?.Select(s => s?.ToAmqpUserDataItemSortDefinition()).ToList(),
                 Projection = Projection?.Select(s => UserDataItemFieldUtility.ToAmqpUserDataItemField(s)).ToList(),
             };
-            return userDataItemQuery;
         }
     }
 }

@@ -22,12 +22,11 @@ namespace NationalInstruments.Skyline.UserData.Http
 
         public NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemSortDefinition ToAmqpUserDataItemSortDefinition()
         {
-            var userDataItemSortDefinition = new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemSortDefinition()
+            return new NationalInstruments.Skyline.SkylineMessageLibrary.UserDataMessages.UserDataItemSortDefinition()
             {
                 Field = UserDataItemSortFieldUtility.ToAmqpUserDataItemSortField(Field),
                 OrderByDescending = OrderByDescending
             };
-            return userDataItemSortDefinition;
         }
     }
 }
